@@ -15,16 +15,17 @@ public sealed class StandInRuntime : IDisposable
 
     public StandInRuntime()
     {
-        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(stubs.FullName, "stubs", "ollama"))) stubs = stubs.Parent!;
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "stubs", "ollama"))) root = root.Parent!;
+        var stubs = Path.Combine(root.FullName, "stubs");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Endpoint = $"http://127.0.0.1:{port}";
         Environment.SetEnvironmentVariable("OLLAMA_HOST", $"127.0.0.1:{port}");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs.FullName, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(stubs.FullName, "stubs", "ollama"), "serve"]) { RedirectStandardOutput = true })!;
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(stubs, "ollama"), "serve"]) { RedirectStandardOutput = true })!;
         using var http = new HttpClient();
         for (var tries = 0; ; tries++)
         {
