@@ -208,9 +208,10 @@ public sealed class RuntimeService
     /// <summary>
     /// Both pipes are read concurrently before waiting, so a child that fills one pipe cannot
     /// stall. Success means exit code 0. The output is stdout followed by stderr. A start failure
-    /// or cancellation returns false with the exception message.
+    /// or cancellation returns false with the exception message; on cancellation the child and
+    /// its own children are killed first.
     /// </summary>
-    public static async Task<(bool ok,string output)> RunProcessAsync(string exe,string args,CancellationToken ct=default){try{using var p=new Process{StartInfo=new ProcessStartInfo(exe,args){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true}};p.Start();var so=p.StandardOutput.ReadToEndAsync(ct);var se=p.StandardError.ReadToEndAsync(ct);await p.WaitForExitAsync(ct);var ok=p.ExitCode==0;return(ok,(await so)+(await se));}catch(Exception ex){return(false,ex.Message);}}
+    public static async Task<(bool ok,string output)> RunProcessAsync(string exe,string args,CancellationToken ct=default){try{using var p=new Process{StartInfo=new ProcessStartInfo(exe,args){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true}};p.Start();var so=p.StandardOutput.ReadToEndAsync(ct);var se=p.StandardError.ReadToEndAsync(ct);try{await p.WaitForExitAsync(ct);}catch{p.Kill(true);throw;}var ok=p.ExitCode==0;return(ok,(await so)+(await se));}catch(Exception ex){return(false,ex.Message);}}
 }
 
 public sealed class SplashWindow : Window

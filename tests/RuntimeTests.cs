@@ -97,6 +97,12 @@ public class RuntimeTests(StandInRuntime runtime) : IClassFixture<StandInRuntime
         Assert.Contains("cli:2b", output);
         Assert.False((await service.RunOllamaAsync("frobnicate")).ok);
 
+        var marker = Path.Combine(Path.GetTempPath(), "aird-cancel-" + Guid.NewGuid());
+        using (var cts = new CancellationTokenSource(300))
+            Assert.False((await RuntimeService.RunProcessAsync("sh", $"-c \"sleep 1; touch '{marker}'\"", cts.Token)).ok);
+        await Task.Delay(1500);
+        Assert.False(File.Exists(marker), "the cancelled child kept running");
+
         var folder = Directory.CreateTempSubdirectory("aird-path-").FullName;
         File.WriteAllText(Path.Combine(folder, "tool.exe"), "");
         var path = Environment.GetEnvironmentVariable("PATH");
