@@ -6,8 +6,6 @@
  * the preset texts, which all pass it. The remaining types carry no logic beyond size text on the
  * model records and a display name on profiles.
  */
-using System.Net.Http;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace LLMForgeUltimate;

@@ -5,11 +5,8 @@
  * hits of the query's words.
  */
 using System.IO;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows;
 
 namespace LLMForgeUltimate
 {

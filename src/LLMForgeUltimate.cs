@@ -7,20 +7,10 @@
  * on each call. Right-clicking only hides the window, so it keeps its state and can be shown
  * again.
  */
-global using System.Net.Http.Json;
 using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 
 namespace LLMForgeUltimate;
 
