@@ -102,7 +102,7 @@ public sealed class RuntimeService
             // The version lookup is best effort: a failed call, a non-success status or a missing
             // field leaves "unknown" and does not mark the runtime unavailable.
             string version = "unknown";
-            try { using var vr = await http.GetAsync(endpoint + "/api/version", ct); if (vr.IsSuccessStatusCode) { using var d0 = JsonDocument.Parse(await vr.Content.ReadAsStringAsync(ct)); version = d0.RootElement.TryGetProperty("version", out var vv) ? vv.GetString() ?? "unknown" : "unknown"; } } catch { }
+            try { using var vr = await http.GetAsync(endpoint + "/api/version", ct); if (vr.IsSuccessStatusCode) { using var doc = JsonDocument.Parse(await vr.Content.ReadAsStringAsync(ct)); version = doc.RootElement.TryGetProperty("version", out var vv) ? vv.GetString() ?? "unknown" : "unknown"; } } catch { }
             // The tags call is the one required request. A non-success status throws to the outer
             // catch, which returns a not-ok snapshot reading "unavailable" with empty lists and
             // the exception message.
@@ -151,7 +151,7 @@ public sealed class RuntimeService
             // For example, 120 tokens over 2,400,000,000 ns is 2.4 s, giving 50. The value is null
             // when the duration is missing or zero. The elapsed milliseconds are wall time,
             // including network.
-            var root=doc.RootElement;var text=root.TryGetProperty("response",out var rp)?rp.GetString()??"":"";var evalCount=root.TryGetProperty("eval_count",out var ec)?ec.GetInt64():0;var dur=root.TryGetProperty("eval_duration",out var ed)?ed.GetInt64():0;double? tps=dur>0?evalCount/(dur/1e9):null;var prompt_eval=root.TryGetProperty("prompt_eval_count",out var pe)?pe.GetInt64():0;return new GenerationResult(true,text,prompt_eval,evalCount,sw.Elapsed.TotalMilliseconds,tps,"");
+            var root=doc.RootElement;var text=root.TryGetProperty("response",out var rp)?rp.GetString()??"":"";var evalCount=root.TryGetProperty("eval_count",out var ec)?ec.GetInt64():0;var dur=root.TryGetProperty("eval_duration",out var ed)?ed.GetInt64():0;double? tps=dur>0?evalCount/(dur/1e9):null;var promptEval=root.TryGetProperty("prompt_eval_count",out var pe)?pe.GetInt64():0;return new GenerationResult(true,text,promptEval,evalCount,sw.Elapsed.TotalMilliseconds,tps,"");
         }
         catch (Exception ex) { return new GenerationResult(false, "", 0, 0, sw.Elapsed.TotalMilliseconds, null, ex.Message); }
     }
