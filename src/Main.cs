@@ -208,7 +208,7 @@ public sealed class RuntimeService
     /// or cancellation returns false with the exception message; on cancellation the child and
     /// its own children are killed first.
     /// </summary>
-    public static async Task<(bool ok,string output)> RunProcessAsync(string exe,string args,CancellationToken ct=default){try{using var p=new Process{StartInfo=new ProcessStartInfo(exe,args){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true}};p.Start();var so=p.StandardOutput.ReadToEndAsync(ct);var se=p.StandardError.ReadToEndAsync(ct);try{await p.WaitForExitAsync(ct);}catch{p.Kill(true);throw;}var ok=p.ExitCode==0;return(ok,(await so)+(await se));}catch(Exception ex){return(false,ex.Message);}}
+    public static async Task<(bool ok,string output)> RunProcessAsync(string exe,string args,CancellationToken ct=default){try{using var p=new Process{StartInfo=new ProcessStartInfo(exe,args){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true}};p.Start();var so=p.StandardOutput.ReadToEndAsync(ct);var se=p.StandardError.ReadToEndAsync(ct);try{await p.WaitForExitAsync(ct);}catch{p.Kill(true);throw;}return(p.ExitCode==0,(await so)+(await se));}catch(Exception ex){return(false,ex.Message);}}
 }
 
 public sealed class SplashWindow : Window
