@@ -166,14 +166,14 @@ public sealed class ResourcePetWindow : Window
 
     void Animate(UIElement e)
     {
-        var t = new System.Windows.Media.TranslateTransform();
+        var t = new TranslateTransform();
         // The transform goes on the whole stack, so the picture and the status text move together.
         e.RenderTransform = t;
 
         // AutoReverse goes from -7 to 8 pixels and back, so one full cycle lasts twice the random
         // 800 to 1499 ms duration.
         t.BeginAnimation(
-            System.Windows.Media.TranslateTransform.YProperty,
+            TranslateTransform.YProperty,
             new System.Windows.Media.Animation.DoubleAnimation(
                 -7,
                 8,
